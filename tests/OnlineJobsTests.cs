@@ -25,7 +25,7 @@ namespace GreenScreen.Auth.Tests
 
         public void Dispose() => server.Stop();
 
-        public static int FreePort()
+        private static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -103,7 +103,7 @@ namespace GreenScreen.Auth.Tests
         [Fact]
         public async Task SendSmsCode_ReportsNetworkErrorWhenNothingListens()
         {
-            AuthManager.BackendUrl = "http://127.0.0.1:" + StandIn.FreePort();
+            AuthManager.BackendUrl = Unreachable;
             var sent = await AuthManager.SendSmsCode(Phone);
             Assert.StartsWith("网络异常: ", sent.Item1);
             Assert.Null(sent.Item2);
