@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 
 namespace GreenScreen.Auth
 {
@@ -125,11 +127,11 @@ namespace GreenScreen.Auth
         {
             try
             {
-                string iniPath = System.IO.Path.Combine(
+                string iniPath = Path.Combine(
                     AppDomain.CurrentDomain.BaseDirectory, "config.ini");
-                if (!System.IO.File.Exists(iniPath))
+                if (!File.Exists(iniPath))
                     return null;
-                foreach (var line in System.IO.File.ReadAllLines(iniPath))
+                foreach (var line in File.ReadAllLines(iniPath))
                 {
                     if (string.IsNullOrWhiteSpace(line) || line.StartsWith(";"))
                         continue;
@@ -320,37 +322,37 @@ namespace GreenScreen.Auth
         }
 
         /// <summary>发送短信验证码</summary>
-        public static async System.Threading.Tasks.Task<System.Tuple<string, string>> SendSmsCode(string phone)
+        public static async Task<Tuple<string, string>> SendSmsCode(string phone)
         {
             try
             {
-                using (var client = new System.Net.Http.HttpClient())
+                using (var client = new HttpClient())
                 {
                     client.Timeout = TimeSpan.FromSeconds(8);
-                    var content = new System.Net.Http.FormUrlEncodedContent(new[]
+                    var content = new FormUrlEncodedContent(new[]
                     {
-                        new System.Collections.Generic.KeyValuePair<string, string>("phone", phone)
+                        new KeyValuePair<string, string>("phone", phone)
                     });
                     var resp = await client.PostAsync(BackendUrl + "/api/sms/send", content);
                     string json = await resp.Content.ReadAsStringAsync();
-                    var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
-                    var d = ser.Deserialize<System.Collections.Generic.Dictionary<string, object>>(json);
+                    var ser = new JavaScriptSerializer();
+                    var d = ser.Deserialize<Dictionary<string, object>>(json);
                     if (d != null && d.ContainsKey("success") && (bool)d["success"])
                     {
                         string code = d.ContainsKey("code") ? d["code"]?.ToString() : null;
-                        return System.Tuple.Create<string, string>(null, code);
+                        return Tuple.Create<string, string>(null, code);
                     }
-                    return System.Tuple.Create(d != null && d.ContainsKey("msg") ? d["msg"].ToString() : "发送失败", (string)null);
+                    return Tuple.Create(d != null && d.ContainsKey("msg") ? d["msg"].ToString() : "发送失败", (string)null);
                 }
             }
             catch (Exception ex)
             {
-                return System.Tuple.Create("网络异常: " + ex.Message, (string)null);
+                return Tuple.Create("网络异常: " + ex.Message, (string)null);
             }
         }
 
         /// <summary>登录</summary>
-        public static async System.Threading.Tasks.Task<string> Login(string phone, string code = null)
+        public static async Task<string> Login(string phone, string code = null)
         {
             // 本地直通账户：离线登录；测试账号同时获得测试授权
             if (IsLocalDirectAccount(phone))
@@ -398,20 +400,20 @@ namespace GreenScreen.Auth
                 {
                     client.Timeout = TimeSpan.FromSeconds(8);
 
-                    var pairs = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>
+                    var pairs = new List<KeyValuePair<string, string>>
                     {
-                        new System.Collections.Generic.KeyValuePair<string, string>("phone", phone),
-                        new System.Collections.Generic.KeyValuePair<string, string>("hardware_id", HardwareId)
+                        new KeyValuePair<string, string>("phone", phone),
+                        new KeyValuePair<string, string>("hardware_id", HardwareId)
                     };
                     if (!string.IsNullOrEmpty(code))
-                        pairs.Add(new System.Collections.Generic.KeyValuePair<string, string>("code", code));
+                        pairs.Add(new KeyValuePair<string, string>("code", code));
 
-                    var content = new System.Net.Http.FormUrlEncodedContent(pairs);
+                    var content = new FormUrlEncodedContent(pairs);
 
                     var resp = await client.PostAsync(BackendUrl + "/api/login", content);
                     string json = await resp.Content.ReadAsStringAsync();
-                    var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
-                    var d = ser.Deserialize<System.Collections.Generic.Dictionary<string, object>>(json);
+                    var ser = new JavaScriptSerializer();
+                    var d = ser.Deserialize<Dictionary<string, object>>(json);
                     if (d == null || !d.ContainsKey("success") || !(bool)d["success"])
                         return d != null && d.ContainsKey("msg") ? d["msg"].ToString() : "登录失败";
 
@@ -451,13 +453,13 @@ namespace GreenScreen.Auth
         /// <summary>
         /// 联网分配设备ID：成功 → 使用服务端ID并保存；离线 → 返回null，继续用本地ID。
         /// </summary>
-        public static async System.Threading.Tasks.Task<string> AssignDeviceIdOnline()
+        public static async Task<string> AssignDeviceIdOnline()
         {
             // 先确保本地有ID（离线fallback用）
             EnsureLocalDeviceId();
             try
             {
-                using (var client = new System.Net.Http.HttpClient())
+                using (var client = new HttpClient())
                 {
                     client.Timeout = TimeSpan.FromSeconds(5);
                     var data = new Dictionary<string, string> {
@@ -465,10 +467,10 @@ namespace GreenScreen.Auth
                         { "phone", RegistryStore.Phone ?? "" },
                         { "device_id", RegistryStore.DeviceId } // 当前本地ID发服务端
                     };
-                    var content = new System.Net.Http.FormUrlEncodedContent(data);
+                    var content = new FormUrlEncodedContent(data);
                     var resp = await client.PostAsync(BackendUrl + "/api/device/assign", content);
                     string json = await resp.Content.ReadAsStringAsync();
-                    var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
+                    var ser = new JavaScriptSerializer();
                     var d = ser.Deserialize<Dictionary<string, object>>(json);
                     if (d != null && d.ContainsKey("success") && Convert.ToBoolean(d["success"]))
                     {
